@@ -1,0 +1,117 @@
+using System;
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
+using System.Threading;
+
+namespace Zaggit
+{
+    public class Zaggit : System.IDisposable
+    {
+        readonly UTF32Encoding _Encoding;
+        readonly UdpClient _UdpClient;
+        UdpClient _UdpReceiver;
+        readonly string _Username;
+        readonly IPEndPoint _EndPoint;
+        readonly int _Port;
+        /// <summary>
+        /// Messages are sent to the broadcast address on the given port, and listening starts on a
+        /// thread-pool thread.
+        /// </summary>
+        public Zaggit(int port)
+        {
+            _Encoding = new System.Text.UTF32Encoding();
+            _UdpClient = new UdpClient() { EnableBroadcast = true };
+            _UdpClient.AllowNatTraversal(true);
+            var ipAddress = IPAddress.Broadcast;
+            _Port = port;
+            _EndPoint = new IPEndPoint(ipAddress, Port);
+            _Username = System.Environment.UserName;
+            // MessageRecieved handlers run on this pool thread, not on the thread that created the
+            // object.
+            ThreadPool.QueueUserWorkItem(new WaitCallback(x => ListenForMessages() ));
+            
+        }
+
+        public int Port { get { return _Port; } }
+        public string Username { get { return _Username; } }
+        public UTF32Encoding Encoding { get { return _Encoding; } }
+        public void Dispose()
+        {
+            Dispose(true);
+            System.GC.SuppressFinalize(this);
+        }
+
+        protected virtual void Dispose(bool disposing)
+        {
+            if (disposing)
+            {
+                _UdpClient.Close();
+            }
+        }
+
+        ~Zaggit()
+        {
+            Dispose(false);
+        }
+
+        public int Send(byte[] message)
+        {
+            return _UdpClient.Send(message, message.Length, _EndPoint);
+        }
+
+        Action<byte[]> onMessageReceived;
+        bool recieving;
+        /// <summary>
+        /// MessageReceived will be called when a message is received.
+        /// Use to convert bytes into the utf32 encoded string.
+        /// </summary>
+        public event Action<byte[]> MessageRecieved
+        {
+            // Retries until no other thread replaced the delegate between the read and the swap,
+            // so concurrent subscriptions are never lost.
+            add { Action<byte[]> tmpEvent = onMessageReceived; Action<byte[]> comparand;
+                do { comparand = tmpEvent; tmpEvent = System.Threading.Interlocked.CompareExchange(ref onMessageReceived, (Action<byte[]>)System.Delegate.Combine(tmpEvent, value), comparand); }
+                while (tmpEvent != comparand);
+            }
+            // Same retry loop as add, so a concurrent add or remove is not overwritten.
+            remove { Action<byte[]> tmpEvent = onMessageReceived; Action<byte[]> comparand;
+                do {
+                    comparand = tmpEvent;
+                    tmpEvent = System.Threading.Interlocked.CompareExchange(ref onMessageReceived, (Action<byte[]>)System.Delegate.Remove(tmpEvent, value), comparand);
+                }
+                while (tmpEvent != comparand);
+            }
+        }
+
+        public bool RecieveInProgress
+        {
+            get { return recieving; }
+            private set { recieving = value; }
+        }
+
+        private void ListenForMessages()
+        {
+            
+            // Binds to any local address on the same port used for sending.
+            var RemoteIpEndPoint = new IPEndPoint(IPAddress.Any, _Port);
+            _UdpReceiver = new UdpClient(RemoteIpEndPoint);
+            // This loop never exits.
+            while (true)
+            {
+                if (_UdpReceiver.Available > 0)
+                {
+                    RecieveInProgress = true;
+                    var bMessage = _UdpReceiver.Receive(ref RemoteIpEndPoint);
+                    // Copying to a local keeps a concurrent unsubscribe from leaving a null
+                    // delegate between the check and the call.
+                    var handler = onMessageReceived;
+                    if (handler != null)
+                        handler(bMessage);
+                    RecieveInProgress = false;
+                }
+            }
+            
+        }
+    }
+}
