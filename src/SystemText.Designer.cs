@@ -66,7 +66,7 @@ namespace Zaggit {
         }
         
         /// <summary>
-        ///   Looks up a localized string similar to Beep On Error.
+        ///   Looks up a localized string similar to BeepOnMessage.
         /// </summary>
         internal static string BeepOnMessageSettingName {
             get {
@@ -84,7 +84,7 @@ namespace Zaggit {
         }
         
         /// <summary>
-        ///   Looks up a localized string similar to Edit Foreground.
+        ///   Looks up a localized string similar to EditMessageColour.
         /// </summary>
         internal static string EditMessageColourSettingName {
             get {
@@ -102,7 +102,7 @@ namespace Zaggit {
         }
         
         /// <summary>
-        ///   Looks up a localized string similar to Private Foreground.
+        ///   Looks up a localized string similar to PrivateMessageColour.
         /// </summary>
         internal static string PrivateMessageColourSettingName {
             get {
@@ -111,7 +111,7 @@ namespace Zaggit {
         }
         
         /// <summary>
-        ///   Looks up a localized string similar to Received Foreground.
+        ///   Looks up a localized string similar to ReceivedMessageColour.
         /// </summary>
         internal static string ReceivedMessageColourSettingName {
             get {

@@ -22,8 +22,11 @@ namespace Zaggit
         {
             _Encoding = new System.Text.UTF32Encoding();
             _UdpClient = new UdpClient() { EnableBroadcast = true };
-            _UdpClient.AllowNatTraversal(true);
-            var ipAddress = IPAddress.Broadcast;
+            if (System.OperatingSystem.IsWindows())
+                _UdpClient.AllowNatTraversal(true);
+            // ZAGGIT_ADDRESS, when set, replaces the broadcast address (127.0.0.1 for one client).
+            var address = System.Environment.GetEnvironmentVariable("ZAGGIT_ADDRESS");
+            var ipAddress = string.IsNullOrEmpty(address) ? IPAddress.Broadcast : IPAddress.Parse(address);
             _Port = port;
             _EndPoint = new IPEndPoint(ipAddress, Port);
             _Username = System.Environment.UserName;
