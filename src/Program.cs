@@ -242,6 +242,16 @@ namespace Zaggit
             {
                 FindOnline();
             }
+            else if (userText == "#q")
+            {
+                Environment.Exit(0);
+            }
+            else if (userText.StartsWith("#"))
+            {
+                // "#<user name>" renames this client; a bare "#" keeps the name.
+                if (userText.Length > 1)
+                    Zaggit.Username = userText.Substring(1);
+            }
             else
             {
                 var message = string.Format("{0} >> {1}", Zaggit.Username, userText);

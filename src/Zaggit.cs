@@ -11,7 +11,7 @@ namespace Zaggit
         readonly UTF32Encoding _Encoding;
         readonly UdpClient _UdpClient;
         UdpClient _UdpReceiver;
-        readonly string _Username;
+        string _Username;
         readonly IPEndPoint _EndPoint;
         readonly int _Port;
         /// <summary>
@@ -37,7 +37,7 @@ namespace Zaggit
         }
 
         public int Port { get { return _Port; } }
-        public string Username { get { return _Username; } }
+        public string Username { get { return _Username; } set { _Username = value; } }
         public UTF32Encoding Encoding { get { return _Encoding; } }
         public void Dispose()
         {

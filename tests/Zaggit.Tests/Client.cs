@@ -61,9 +61,17 @@ namespace Zaggit.Tests
             return Output;
         }
 
-        public void Dispose()
+        /// <summary>Types #q and waits up to 15 seconds for the program to end by itself.</summary>
+        public bool Quit()
         {
             if (!_Process.HasExited)
+                Type("#q");
+            return _Process.WaitForExit(15000);
+        }
+
+        public void Dispose()
+        {
+            if (!Quit())
                 _Process.Kill();
             _Process.WaitForExit();
         }

@@ -94,5 +94,33 @@ namespace Zaggit.Tests
                 Assert.Contains("<PrivateMessageColour>15</PrivateMessageColour>", client.SettingsXml);
             }
         }
+
+        [Fact]
+        public void QuitEndsTheProgram()
+        {
+            using (var client = new Client())
+            {
+                client.WaitFor(Name + " is online");
+                Assert.True(client.Quit());
+            }
+        }
+
+        [Fact]
+        public void HashNameRenamesThisClientAndBareHashKeepsIt()
+        {
+            using (var client = new Client())
+            {
+                client.Type("#carol");
+                client.Type("#");
+                client.Type("hi");
+                client.Type("@" + Name + " not for carol");
+                client.Type("@carol x");
+                client.Type("#who");
+                var output = client.WaitFor("* carol");
+                Assert.Contains("carol >> hi", output);
+                Assert.Contains("carol >> @carol x", output);
+                Assert.DoesNotContain("not for carol", output);
+            }
+        }
     }
 }
