@@ -64,7 +64,10 @@ namespace Zaggit
             {
                 var nextSpownPosition = bodyText.IndexOf(' ');
                 if (nextSpownPosition < 0)
+                {
+                    Console.BackgroundColor = EditMessageColour;
                     return;
+                }
 
                 // The length argument includes the space, so "@bob hi" gives "bob " and Trim
                 // removes the extra character.
@@ -72,7 +75,10 @@ namespace Zaggit
                 toUser = toUser.Trim();
 
                 if (Zaggit.Username != toUser)
+                {
+                    Console.BackgroundColor = EditMessageColour;
                     return;
+                }
 
                 Console.BackgroundColor = PrivateMessageColour;
             }
@@ -97,6 +103,7 @@ namespace Zaggit
         private static int SetupSystem()
         {
 
+            Settings?.Dispose();
             Settings = new Settings();
             int port = Settings.Retrieve(SystemText.PortSettingName);
             BeepOnError = Settings.Retrieve(SystemText.BeepOnMessageSettingName) > 0;
@@ -198,8 +205,11 @@ namespace Zaggit
             if (!validRequests.Keys.Contains(optionName))
                 return;
 
-            // Only colour settings are range checked; beep and port accept any integer.
+            // Colour settings are range checked, and a port must be one that the next start can use;
+            // beep accepts any integer.
             if ((validRequests[optionName].ToLower().Contains("colour") && (value > possibleColourDigits.Max() || value < possibleColourDigits.Min())))
+                return;
+            if (optionName == "port" && (value < 1 || value > System.Net.IPEndPoint.MaxPort))
                 return;
 
             Settings.Store(validRequests[optionName], value);
@@ -232,7 +242,8 @@ namespace Zaggit
             Console.BackgroundColor = Program.EditMessageColour;
             Console.Write("{0}: ", Zaggit.Username);
 
-            var userText = Console.ReadLine();
+            // The end of input (Ctrl+D) ends Zaggit as #q does.
+            var userText = Console.ReadLine() ?? "#q";
 
             if (userText.StartsWith("#conf"))
             {

@@ -50,6 +50,7 @@ namespace Zaggit
             if (disposing)
             {
                 _UdpClient.Close();
+                _Disposed = true;
             }
         }
 
@@ -65,6 +66,7 @@ namespace Zaggit
 
         Action<byte[]> onMessageReceived;
         bool recieving;
+        volatile bool _Disposed;
         /// <summary>
         /// MessageReceived will be called when a message is received.
         /// Use to convert bytes into the utf32 encoded string.
@@ -98,9 +100,12 @@ namespace Zaggit
             
             // Binds to any local address on the same port used for sending.
             var RemoteIpEndPoint = new IPEndPoint(IPAddress.Any, _Port);
-            _UdpReceiver = new UdpClient(RemoteIpEndPoint);
-            // This loop never exits.
-            while (true)
+            // Other clients on this machine may listen on the same port.
+            _UdpReceiver = new UdpClient();
+            _UdpReceiver.Client.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, true);
+            _UdpReceiver.Client.Bind(RemoteIpEndPoint);
+            // Runs until Dispose, then closes the receiver so the port is released.
+            while (!_Disposed)
             {
                 if (_UdpReceiver.Available > 0)
                 {
@@ -114,6 +119,7 @@ namespace Zaggit
                     RecieveInProgress = false;
                 }
             }
+            _UdpReceiver.Close();
             
         }
     }

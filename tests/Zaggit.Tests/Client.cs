@@ -10,8 +10,9 @@ using Xunit;
 namespace Zaggit.Tests
 {
     /// <summary>
-    /// The built program run as a user runs it, sending to 127.0.0.1, with its isolated storage
-    /// under a home folder of the test's own.
+    /// The built program run as a user runs it, sending to the loopback broadcast address so that
+    /// every client on this machine receives, with its isolated storage under a home folder of
+    /// the test's own.
     /// </summary>
     sealed class Client : IDisposable
     {
@@ -31,7 +32,7 @@ namespace Zaggit.Tests
             };
             start.Environment["HOME"] = Home;
             start.Environment["XDG_DATA_HOME"] = Path.Combine(Home, "data");
-            start.Environment["ZAGGIT_ADDRESS"] = "127.0.0.1";
+            start.Environment["ZAGGIT_ADDRESS"] = "127.255.255.255";
             _Process = new Process { StartInfo = start };
             _Process.OutputDataReceived += (s, e) => { lock (_Output) _Output.AppendLine(e.Data); };
             _Process.ErrorDataReceived += (s, e) => { lock (_Output) _Output.AppendLine(e.Data); };
@@ -67,6 +68,13 @@ namespace Zaggit.Tests
             if (!_Process.HasExited)
                 Type("#q");
             return _Process.WaitForExit(15000);
+        }
+
+        /// <summary>Closes standard input and tells whether the program then ended without error.</summary>
+        public bool EndInput()
+        {
+            _Process.StandardInput.Close();
+            return _Process.WaitForExit(15000) && _Process.ExitCode == 0;
         }
 
         public void Dispose()

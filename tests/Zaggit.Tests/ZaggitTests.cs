@@ -1,3 +1,6 @@
+using System;
+using System.Net.Sockets;
+using System.Threading;
 using Xunit;
 
 namespace Zaggit.Tests
@@ -15,7 +18,37 @@ namespace Zaggit.Tests
                 Assert.Contains("Connected on port 9999 and listening.", output);
                 Assert.Contains("To find whos online: #who", output);
                 Assert.Contains("To end Zaggit: #q", output);
+
+                // A second client on this machine listens on the same port.
+                using (var second = new Client())
+                {
+                    second.WaitFor(Name + " is online");
+                    second.Type("from the second");
+                    client.WaitFor(Name + " >> from the second");
+                }
             }
+        }
+
+        [Fact]
+        public void DisposeStopsListeningAndReleasesThePort()
+        {
+            Environment.SetEnvironmentVariable("ZAGGIT_ADDRESS", "127.0.0.1");
+            var received = new ManualResetEventSlim();
+            var zaggit = new Zaggit(9300);
+            zaggit.MessageRecieved += message => received.Set();
+            for (int i = 0; i < 50 && !received.IsSet; i++)
+            {
+                zaggit.Send(zaggit.Encoding.GetBytes("ping"));
+                received.Wait(100);
+            }
+            Assert.True(received.IsSet);
+            zaggit.Dispose();
+            for (int i = 0; i < 50; i++)
+            {
+                try { using (new UdpClient(9300)) return; }
+                catch (SocketException) { Thread.Sleep(100); }
+            }
+            Assert.Fail("Port 9300 is still bound.");
         }
 
         [Fact]
@@ -83,7 +116,7 @@ namespace Zaggit.Tests
             {
                 client.WaitFor(Name + " is online");
                 var before = client.SettingsXml;
-                foreach (var line in new[] { "#conf edit 16", "#conf received -1", "#conf nosuch 1", "#conf beep x", "#conf beep", "done" })
+                foreach (var line in new[] { "#conf edit 16", "#conf received -1", "#conf nosuch 1", "#conf beep x", "#conf beep", "#conf port 70000", "done" })
                     client.Type(line);
                 client.WaitFor(Name + " >> done");
                 Assert.Equal(before, client.SettingsXml);
@@ -102,6 +135,11 @@ namespace Zaggit.Tests
             {
                 client.WaitFor(Name + " is online");
                 Assert.True(client.Quit());
+            }
+            using (var client = new Client())
+            {
+                client.WaitFor(Name + " is online");
+                Assert.True(client.EndInput());
             }
         }
 
