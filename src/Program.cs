@@ -16,7 +16,7 @@ namespace Zaggit
 
         private static Zaggit Zaggit { get; set; }
 
-        private static bool BeepOnError { get; set; }
+        private static bool BeepOnMessage { get; set; }
 
         private static bool Connectivity { get; set; }
 
@@ -62,8 +62,8 @@ namespace Zaggit
             // output or beep.
             if (bodyText.First() == '@')
             {
-                var nextSpownPosition = bodyText.IndexOf(' ');
-                if (nextSpownPosition < 0)
+                var nextSpacePosition = bodyText.IndexOf(' ');
+                if (nextSpacePosition < 0)
                 {
                     Console.BackgroundColor = EditMessageColour;
                     return;
@@ -71,7 +71,7 @@ namespace Zaggit
 
                 // The length argument includes the space, so "@bob hi" gives "bob " and Trim
                 // removes the extra character.
-                var toUser = bodyText.Substring(1, nextSpownPosition);
+                var toUser = bodyText.Substring(1, nextSpacePosition);
                 toUser = toUser.Trim();
 
                 if (Zaggit.Username != toUser)
@@ -85,7 +85,7 @@ namespace Zaggit
 
             Console.WriteLine("{0}", text);
 
-            if (BeepOnError)
+            if (BeepOnMessage)
                 Console.Beep();
 
             // Restores the edit colour so the next prompt is not drawn in the message colour.
@@ -106,7 +106,7 @@ namespace Zaggit
             Settings?.Dispose();
             Settings = new Settings();
             int port = Settings.Retrieve(SystemText.PortSettingName);
-            BeepOnError = Settings.Retrieve(SystemText.BeepOnMessageSettingName) > 0;
+            BeepOnMessage = Settings.Retrieve(SystemText.BeepOnMessageSettingName) > 0;
             // Stored integers are cast straight to ConsoleColor, so Configure keeps colour values
             // within the enum range.
             EditMessageColour = (ConsoleColor)Settings.Retrieve(SystemText.EditMessageColourSettingName);
