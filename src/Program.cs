@@ -11,7 +11,7 @@ namespace Zaggit
         private static Settings Settings;
 
         private static System.ConsoleColor EditMessageColour = ConsoleColor.DarkBlue;
-        private static System.ConsoleColor RecievedMessageColour = ConsoleColor.DarkGreen;
+        private static System.ConsoleColor ReceivedMessageColour = ConsoleColor.DarkGreen;
         private static System.ConsoleColor PrivateMessageColour = ConsoleColor.DarkYellow;
 
         private static Zaggit Zaggit { get; set; }
@@ -56,7 +56,7 @@ namespace Zaggit
             if (string.IsNullOrEmpty(bodyText))
                 return;
 
-            Console.BackgroundColor = RecievedMessageColour;
+            Console.BackgroundColor = ReceivedMessageColour;
 
             // A private message is shown only to the named user; all other clients drop it without
             // output or beep.
@@ -110,7 +110,7 @@ namespace Zaggit
             // Stored integers are cast straight to ConsoleColor, so Configure keeps colour values
             // within the enum range.
             EditMessageColour = (ConsoleColor)Settings.Retrieve(SystemText.EditMessageColourSettingName);
-            RecievedMessageColour = (ConsoleColor)Settings.Retrieve(SystemText.ReceivedMessageColourSettingName);
+            ReceivedMessageColour = (ConsoleColor)Settings.Retrieve(SystemText.ReceivedMessageColourSettingName);
             PrivateMessageColour = (ConsoleColor)Settings.Retrieve(SystemText.PrivateMessageColourSettingName);
             return port;
         }
@@ -144,7 +144,7 @@ namespace Zaggit
             var port = SetupSystem();
 
             Zaggit = new Zaggit(port);
-            Zaggit.MessageRecieved += ShowNewMessage;
+            Zaggit.MessageReceived += ShowNewMessage;
 
             SetupConsole();
 
@@ -236,7 +236,7 @@ namespace Zaggit
         {
             // Skips the prompt while a receive is being handled, so the calling loop spins until
             // it finishes.
-            if (Zaggit.RecieveInProgress)
+            if (Zaggit.ReceiveInProgress)
                 return;
 
             Console.BackgroundColor = Program.EditMessageColour;

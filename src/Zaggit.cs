@@ -30,7 +30,7 @@ namespace Zaggit
             _Port = port;
             _EndPoint = new IPEndPoint(ipAddress, Port);
             _Username = System.Environment.UserName;
-            // MessageRecieved handlers run on this pool thread, not on the thread that created the
+            // MessageReceived handlers run on this pool thread, not on the thread that created the
             // object.
             ThreadPool.QueueUserWorkItem(new WaitCallback(x => ListenForMessages() ));
             
@@ -65,13 +65,13 @@ namespace Zaggit
         }
 
         Action<byte[]> onMessageReceived;
-        bool recieving;
+        bool receiving;
         volatile bool _Disposed;
         /// <summary>
         /// MessageReceived will be called when a message is received.
         /// Use to convert bytes into the utf32 encoded string.
         /// </summary>
-        public event Action<byte[]> MessageRecieved
+        public event Action<byte[]> MessageReceived
         {
             // Retries until no other thread replaced the delegate between the read and the swap,
             // so concurrent subscriptions are never lost.
@@ -89,10 +89,10 @@ namespace Zaggit
             }
         }
 
-        public bool RecieveInProgress
+        public bool ReceiveInProgress
         {
-            get { return recieving; }
-            private set { recieving = value; }
+            get { return receiving; }
+            private set { receiving = value; }
         }
 
         private void ListenForMessages()
@@ -109,14 +109,14 @@ namespace Zaggit
             {
                 if (_UdpReceiver.Available > 0)
                 {
-                    RecieveInProgress = true;
+                    ReceiveInProgress = true;
                     var bMessage = _UdpReceiver.Receive(ref RemoteIpEndPoint);
                     // Copying to a local keeps a concurrent unsubscribe from leaving a null
                     // delegate between the check and the call.
                     var handler = onMessageReceived;
                     if (handler != null)
                         handler(bMessage);
-                    RecieveInProgress = false;
+                    ReceiveInProgress = false;
                 }
             }
             _UdpReceiver.Close();

@@ -35,7 +35,7 @@ namespace Zaggit.Tests
             Environment.SetEnvironmentVariable("ZAGGIT_ADDRESS", "127.0.0.1");
             var received = new ManualResetEventSlim();
             var zaggit = new Zaggit(9300);
-            zaggit.MessageRecieved += message => received.Set();
+            zaggit.MessageReceived += message => received.Set();
             for (int i = 0; i < 50 && !received.IsSet; i++)
             {
                 zaggit.Send(zaggit.Encoding.GetBytes("ping"));
