@@ -165,7 +165,7 @@ namespace Zaggit
         {
             // ConsoleColor values run 0 to 15 in order, so the Min and Max checks below bound a
             // colour.
-            var possibleColourDigits = Enum.GetValues(typeof(ConsoleColor)).Cast<int>().ToList() as List<int>;
+            var possibleColourDigits = Enum.GetValues(typeof(ConsoleColor)).Cast<int>().ToList();
 
             // A bare "#conf" only prints help and the colour table; a change needs exactly "#conf
             // <option> <value>".
